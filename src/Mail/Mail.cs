@@ -106,7 +106,6 @@ namespace Tools
                 loginInfo.Password = MailFunk.Passord;
 
                 SmtpClient smtpClient = new SmtpClient(MailFunk.SMTPServer);
-                smtpClient.UseDefaultCredentials = true;
                 smtpClient.Credentials = loginInfo;
                 smtpClient.Port = MailFunk.Port;
                 smtpClient.Timeout = 1000; //1 sek.
@@ -165,7 +164,6 @@ namespace Tools
                 loginInfo.Password = MailFunk.Passord;
 
                 SmtpClient smtpClient = new SmtpClient(MailFunk.SMTPServer);
-                smtpClient.UseDefaultCredentials = true;
                 smtpClient.Credentials = loginInfo;
                 smtpClient.Port = MailFunk.Port;
 
