@@ -184,8 +184,9 @@ namespace Tools.Tests
             Assert.False(new Mail().SendTo("d@x.no", "Stille", "Tekst", false));
             Assert.False(File.Exists("Feillogg.txt"));
             Assert.False(new Mail().SendTo("d@x.no", "Logget", "Tekst", true));
-            Assert.Contains("SendTo: ", File.ReadAllText("Feillogg.txt"));
-            Assert.Contains("(d@x.no - Logget)", File.ReadAllText("Feillogg.txt"));
+            string Logg = File.ReadAllText("Feillogg.txt");
+            Assert.Contains("SendTo: ", Logg);
+            Assert.Contains("(d@x.no - Logget)", Logg);
         }
 
         [Fact]
