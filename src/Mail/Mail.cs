@@ -125,7 +125,7 @@ namespace Tools
                 message.From = new MailAddress(MailFunk.FraAdresse, MailFunk.VisningsAdresse);
                 
                 message.Sender = message.From;
-                message.Subject = Tittel.Replace("\n","");
+                message.Subject = Tittel.Replace("\r","").Replace("\n","");
                 message.Body = Tekst;
                 smtpClient.Send(message);
                 if (smtpClient.Timeout == 0)
@@ -155,6 +155,7 @@ namespace Tools
         {
             Mail MailFunk = new Mail();
             MailFunk.LesInnSettinger();
+            MailMessage message = new MailMessage();
 
 
             try
@@ -167,8 +168,6 @@ namespace Tools
                 smtpClient.Credentials = loginInfo;
                 smtpClient.Port = MailFunk.Port;
 
-                MailMessage message = new MailMessage();
-
                 if (To != "" && To != null)
                 {
                     message.To.Add(To);
@@ -179,7 +178,7 @@ namespace Tools
                 }
 
                 message.From = new MailAddress(MailFunk.FraAdresse, MailFunk.VisningsAdresse);
-                message.Subject = Tittel;
+                message.Subject = Tittel.Replace("\r","").Replace("\n","");
                 message.Body = Tekst;
                 message.Attachments.Add(new Attachment(AttatchmentPath));
                 smtpClient.Send(message);
@@ -196,6 +195,7 @@ namespace Tools
 
             catch (Exception ex)
             {
+                message.Dispose();
                 if (Logging)
                 {
                     string Metode = "Send";

@@ -115,8 +115,10 @@ namespace Tools.Tests
         [Fact]
         public void Send_ReachesTilAdresse()
         {
-            Assert.True(new Mail().Send("Send-tittel", "Tekst", true));
-            Assert.Contains("To: til@x.no", Mottatt("Send-tittel"));
+            Assert.True(new Mail().Send("Send-\r\ntittel", "Tekst", true));
+            string Melding = Mottatt("Send-");
+            Assert.Contains("To: til@x.no", Melding);
+            Assert.Contains("Subject: Send-tittel", Melding);
         }
 
         [Fact]
@@ -132,8 +134,9 @@ namespace Tools.Tests
         public void SendToWithAttachment_CarriesTheFile()
         {
             File.WriteAllText("vedlegg.txt", "innhold");
-            Assert.True(new Mail().SendToWithAttachment("c@x.no", "Vedlegg-tittel", "Tekst", "vedlegg.txt", true));
-            string Melding = Mottatt("Vedlegg-tittel");
+            Assert.True(new Mail().SendToWithAttachment("c@x.no", "Vedlegg-\r\ntittel", "Tekst", "vedlegg.txt", true));
+            string Melding = Mottatt("Vedlegg-");
+            Assert.Contains("Subject: Vedlegg-tittel", Melding);
             Assert.Contains("filename=vedlegg.txt", Melding);
             Assert.Contains(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("innhold")), Melding);
         }
