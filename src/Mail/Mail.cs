@@ -26,8 +26,7 @@ namespace Tools
 
         private void LesInnSettinger()
         {
-            List<string> SettingsFile = new List<string>();
-            SettingsFile = Helpers.Fil_LesFra(Helpers.FindSettingsFileName("Mail", Environment.CurrentDirectory), LogEvents);
+            List<string> SettingsFile = Helpers.Fil_LesFra(Helpers.FindSettingsFileName("Mail", Environment.CurrentDirectory), LogEvents);
 
             #region GetSettings
             String Variabel, Verdi;
